@@ -20,7 +20,7 @@ namespace stream.tests
         {
             Directory.CreateDirectory(dir);
             Call("Form1_Load", null, EventArgs.Empty);
-            Set("AppPath", dir + Path.DirectorySeparatorChar);
+            Set("AppPath", AppPath);
         }
 
         public void Dispose()
@@ -38,26 +38,33 @@ namespace stream.tests
         void Set(string name, object value) =>
             typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, value);
 
+        // The folder that holds stream.exe and the generator, program.exe.
+        static readonly string AppPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+
         DataTable Table => Get<DataTable>("dataTable1");
 
         string Caption => Get<DataGrid>("dataGrid1").CaptionText;
 
-        // Runs action and answers every modal dialog that it opens with result; returns each dialog's
-        // caption and, for a message box under Mono, its text.
-        static List<string> Answering(DialogResult result, Action action)
+        // Runs action and gives each modal dialog that it opens the next answer (OK presses a file
+        // dialog's Save button); returns each dialog's caption and, for a message box, its text.
+        static List<string> Answering(Action action, params DialogResult[] answers)
         {
             var shown = new List<string>();
+            var answered = new HashSet<Form>();
             using (var timer = new Timer { Interval = 50 })
             {
                 timer.Tick += (s, e) =>
                 {
-                    foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
-                        if (open.Modal)
-                        {
-                            var text = open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                            shown.Add(open.Text + (text == null ? "" : ": " + text.GetValue(open)));
-                            open.DialogResult = result;
-                        }
+                    foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Modal && answered.Add(f)).ToList())
+                    {
+                        var text = open.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                        shown.Add(open.Text + (text == null ? "" : ": " + text.GetValue(open)));
+                        var answer = shown.Count <= answers.Length ? answers[shown.Count - 1] : DialogResult.Cancel;
+                        if (answer == DialogResult.OK && open.AcceptButton != null)
+                            open.AcceptButton.PerformClick();
+                        else
+                            open.DialogResult = answer;
+                    }
                 };
                 timer.Start();
                 action();
@@ -83,9 +90,16 @@ namespace stream.tests
         }
 
         [Fact]
-        public void Load_refuses_a_malformed_file()
+        public void Open_rolls_a_malformed_file_back_with_a_warning()
         {
-            Assert.False((bool)Call("load", Write("bad.txt", "1 E one 2 10 0\r\n")));
+            AddValidScheme();
+            Get<OpenFileDialog>("openDlg").FileName = Write("bad.txt", "3 C 1 2 1 0\r\n4 E one 2 1 0\r\n");
+
+            var shown = Answering(() => Call("menuItem9_Click", null, EventArgs.Empty), DialogResult.No, DialogResult.OK, DialogResult.OK);
+
+            Assert.Equal("Ошибка: Неправильный формат входного файла", shown.Last());
+            Assert.Equal(new object[] { 1, 2 }, Table.Rows.Cast<DataRow>().Select(r => r[0]));
+            Assert.Equal("[схема не сохранена]*", Caption);
         }
 
         [Fact]
@@ -122,7 +136,7 @@ namespace stream.tests
         {
             Table.Rows.Add(1, 'E', 1, "2", "1", "0");
 
-            var asked = Answering(DialogResult.No, () => Call("menuItem3_Click", null, EventArgs.Empty));
+            var asked = Answering(() => Call("menuItem3_Click", null, EventArgs.Empty), DialogResult.No);
 
             Assert.Equal(new[] { "Сохранение: Сохранить текущую схему?" }, asked);
             Assert.Equal(0, Table.Rows.Count);
@@ -137,6 +151,63 @@ namespace stream.tests
             Table.Rows.Add(1, 'E', 1, "2", "1", "0");
 
             Assert.Equal("[схема не сохранена]*", Caption);
+        }
+   
+        void AddValidScheme()
+        {
+            Table.Rows.Add(1, 'E', 1, "2", "10", "0");
+            Table.Rows.Add(2, 'R', 2, "1", "5", "0");
+        }
+
+        [Fact]
+        public void Check_runs_the_generator_and_leaves_no_scratch_files()
+        {
+            AddValidScheme();
+
+            var shown = Answering(() => Call("check"), DialogResult.OK);
+
+            Assert.Equal(new[] { "Выполнено: Проверка выполнена успешно" }, shown);
+            Assert.False(File.Exists(AppPath + "input.txt"));
+            Assert.False(File.Exists(AppPath + "test.alp"));
+        }
+
+        [Fact]
+        public void Check_stops_at_a_repeated_number_before_the_generator()
+        {
+            AddValidScheme();
+            Table.Rows[1][0] = 1;
+
+            var shown = Answering(() => Call("check"), DialogResult.OK);
+
+            Assert.Equal(new[] { "Ошибка: Номер элемента не является уникальным" }, shown);
+        }
+
+        [Fact]
+        public void Check_reports_the_generators_verdict_on_source_equal_to_sink()
+        {
+            AddValidScheme();
+            Table.Rows[0][3] = "1";
+
+            var shown = Answering(() => Call("check"), DialogResult.OK);
+
+            Assert.Equal(new[] { "Ошибка: Исток и сток элемента совпадают" }, shown);
+        }
+
+        [Fact]
+        public void Proceed_writes_the_model_and_appends_a_second_one()
+        {
+            AddValidScheme();
+            string target = Path.Combine(dir, "model.alp");
+            Get<SaveFileDialog>("saveFileDialog1").FileName = target;
+
+            var first = Answering(() => Call("proceed"), DialogResult.OK, DialogResult.OK);
+            var second = Answering(() => Call("proceed"), DialogResult.OK, DialogResult.Yes, DialogResult.OK);
+
+            Assert.Equal("Выполнено: Модель создана и добавлена в файл:\r\n" + target, first[1]);
+            Assert.Equal("Вопрос", second[1].Split(':')[0]);
+            string model = File.ReadAllText(target);
+            Assert.Equal(2, model.Split(new[] { "<Model>" }, StringSplitOptions.None).Length - 1);
+            Assert.Contains("<Element Number=\"2\" Type=\"R\" Source=\"2\" Sink=\"1\" Parameter=\"5\" Initial=\"0\"/>", model);
         }
     }
 }
