@@ -20,11 +20,11 @@ namespace stream
     {
         #region Define both the command class and command byte
 
-        private readonly byte ANALOG_MSG = 0x01; // The command class is analog message
+        public readonly byte ANALOG_MSG = 0x01; // The command class is analog message
 
-        private readonly byte MACHINE_ANALOG_MSG_PKG1 = 0x01; // The command class is analog message
+        public readonly byte MACHINE_ANALOG_MSG_PKG1 = 0x01; // The command class is analog message
 
-        private readonly byte MACHINE_ANALOG_MSG_PKG2 = 0x02; // The command class is analog message
+        public readonly byte MACHINE_ANALOG_MSG_PKG2 = 0x02; // The command class is analog message
 
         public readonly byte ARM_FU_APPLICATION = 0x03; // This command class is the ADCS application flash update
 
