@@ -105,8 +105,7 @@ namespace stream.tests
         [Fact]
         public void Save_writes_tab_separated_rows_that_load_reads_back()
         {
-            Table.Rows.Add(1, 'E', 1, "2", "10", "0");
-            Table.Rows.Add(2, 'R', 2, "1", "5", "0");
+            AddValidScheme();
             string path = Path.Combine(dir, "saved.txt");
 
             Call("save", path);
