@@ -92,7 +92,6 @@ namespace stream.flashupdate
             // STM32F103 (flash at 0x08000000) 19 or 18, TMS320F280049 (flash at 0x00080000) 21 or 20.
             uint flash_base = dsp ? 0x00080000u : 0x08000000u;
             IAP_Target = (byte)((dsp ? 20 : 18) + (MemoryOffsetOfBin == flash_base ? 1 : 0));
-            BinBaseSendFromOffset = 0;
         }
     }
 }
