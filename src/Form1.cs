@@ -410,10 +410,10 @@ namespace stream
 				if (File.Exists(AppPath+"test.alp"))
 					File.Delete(AppPath+"test.alp");
 				
-				FileStream fstr = File.Create(AppPath+"input.txt");
+				byte[] bytes = new byte[smodel.Length];
 				for(int i=0;i<smodel.Length;i++)
-					fstr.WriteByte(Convert.ToByte(smodel[i]));
-				fstr.Close();
+					bytes[i] = Convert.ToByte(smodel[i]);
+				File.WriteAllBytes(AppPath+"input.txt", bytes);
 				// Запуск внешней программы для проверки
 				Process myProcess = new Process();
 				ProcessStartInfo myProcessInfo = new ProcessStartInfo();
@@ -530,10 +530,10 @@ namespace stream
 						+ " " + dr[2].ToString() + " " + dr[3].ToString()
 						+ " " + dr[4].ToString() + " " + dr[5].ToString()+'\r'+'\n';	
 				}
-				FileStream fstr = File.Create(AppPath+"input.txt");
+				byte[] bytes = new byte[smodel.Length];
 				for(int i=0;i<smodel.Length;i++)
-					fstr.WriteByte(Convert.ToByte(smodel[i]));
-				fstr.Close();
+					bytes[i] = Convert.ToByte(smodel[i]);
+				File.WriteAllBytes(AppPath+"input.txt", bytes);
 				
 				Process myProcess = new Process();
 				ProcessStartInfo myProcessInfo = new ProcessStartInfo();
@@ -593,9 +593,10 @@ namespace stream
 		}		
 		private bool load(string file_name)
 		{
+			FileStream fstr = null;
 			try
 			{
-				FileStream fstr = File.OpenRead(file_name);
+				fstr = File.OpenRead(file_name);
 				string curString="";
 				int l=0;
 				object[] vals= new object[6];
@@ -634,8 +635,9 @@ namespace stream
 			}
 			catch(Exception)
 			{
-				// Any parse or read failure returns false. Rows added before the failure stay in
-				// the table, so the caller has to clear them.
+				// Any parse or read failure closes the file and returns false. Rows added before
+				// the failure stay in the table, so the caller has to clear them.
+				if (fstr != null) fstr.Close();
 				return false;
 			}
 		}
@@ -652,10 +654,11 @@ namespace stream
                     + '\t' + dr[2].ToString() + '\t' + dr[3].ToString()
                     + '\t' + dr[4].ToString() + '\t' + dr[5].ToString()+'\r'+'\n';
             }
-            FileStream fstr = File.Create(file_name);
+            // A character that does not fit in one byte throws before the file is touched.
+            byte[] bytes = new byte[modelstr.Length];
             for(int i=0;i<modelstr.Length;i++)
-                fstr.WriteByte(Convert.ToByte(modelstr[i]));
-            fstr.Close();
+                bytes[i] = Convert.ToByte(modelstr[i]);
+            File.WriteAllBytes(file_name, bytes);
         }
 		private void button3_Click(object sender, System.EventArgs e)
 		{
@@ -678,6 +681,16 @@ namespace stream
 			}
 			// Ends the process at once, so the form's closing events do not run.
 			System.Environment.Exit(0);
+		}
+
+		// Ctrl+X is the shortcut of Exit, but while a cell of the table is being edited it cuts
+		// the cell's text instead.
+		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+		{
+			DataGridTextBox cell = Control.FromHandle(msg.HWnd) as DataGridTextBox;
+			if (keyData == (Keys.Control | Keys.X) && cell != null && !cell.IsInEditOrNavigateMode)
+				return false;
+			return base.ProcessCmdKey(ref msg, keyData);
 		}
 
 		// Запросить проверку модели
@@ -780,7 +793,7 @@ namespace stream
 				if(openDlg.ShowDialog()==DialogResult.OK)
 				{
 					// Вначале сохраняем текущее содержимое таблицы на случай неправильного открытия файла
-					save(AppPath+"temp.txt");
+					DataTable backup = dataSet1.Tables[0].Copy();
 					// А теперь очищаем таблицу
 					while (dataSet1.Tables[0].Rows.Count>0) dataSet1.Tables[0].Rows[0].Delete();
 					// А теперь добавляем данные в таблицу
@@ -795,7 +808,7 @@ namespace stream
 					{
 						// Иначе - откатываем к старой модели
 						while (dataSet1.Tables[0].Rows.Count>0) dataSet1.Tables[0].Rows[0].Delete();
-						load(AppPath+"temp.txt");
+						foreach (DataRow dr in backup.Rows) dataSet1.Tables[0].Rows.Add(dr.ItemArray);
 						MessageBox.Show("Неправильный формат входного файла", "Ошибка",
 							MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					}

@@ -93,12 +93,14 @@ namespace stream.tests
         public void Open_rolls_a_malformed_file_back_with_a_warning()
         {
             AddValidScheme();
+            Table.Rows.Add(3, DBNull.Value, 1, "2", "1", "0");
+            var before = Table.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToList();
             Get<OpenFileDialog>("openDlg").FileName = Write("bad.txt", "3 C 1 2 1 0\r\n4 E one 2 1 0\r\n");
 
             var shown = Answering(() => Call("menuItem9_Click", null, EventArgs.Empty), DialogResult.No, DialogResult.OK, DialogResult.OK);
 
             Assert.Equal("Ошибка: Неправильный формат входного файла", shown.Last());
-            Assert.Equal(new object[] { 1, 2 }, Table.Rows.Cast<DataRow>().Select(r => r[0]));
+            Assert.Equal(before, Table.Rows.Cast<DataRow>().Select(r => r.ItemArray));
             Assert.Equal("[схема не сохранена]*", Caption);
         }
 
@@ -115,6 +117,38 @@ namespace stream.tests
             Assert.True((bool)Call("load", path));
             Assert.Equal(2, Table.Rows.Count);
             Assert.Equal("5", Table.Rows[1][4]);
+        }
+
+        [Fact]
+        public void Save_of_a_character_outside_one_byte_reports_it_and_leaves_the_file_as_it_was()
+        {
+            string path = Write("saved.txt", "1\tE\t1\t2\t10\t0\r\n");
+            Set("CurrentFileName", path);
+            AddValidScheme();
+            Table.Rows[1][4] = "Ж";
+
+            var shown = Answering(() => Call("menuItem10_Click", null, EventArgs.Empty), DialogResult.OK);
+
+            Assert.Equal("Ошибка", shown.Single().Split(':')[0]);
+            Assert.Equal("1\tE\t1\t2\t10\t0\r\n", File.ReadAllText(path));
+            Assert.Equal(path + "*", Caption);
+        }
+
+        [Fact]
+        public void Ctrl_X_in_a_cell_being_edited_is_left_to_the_cell_not_to_Exit()
+        {
+            Table.Rows.Add(1, 'E', 1, "2", "1", "0");
+            form.Show();
+            var grid = Get<DataGrid>("dataGrid1");
+            grid.CurrentCell = new DataGridCell(0, 4);
+            var cell = grid.Controls.OfType<DataGridTextBox>().Single(c => c.Visible);
+            cell.IsInEditOrNavigateMode = false; // as after a typed key
+            object[] args = { Message.Create(cell.Handle, 0x100, (IntPtr)Keys.X, IntPtr.Zero), Keys.Control | Keys.X };
+            var process = typeof(Control).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            var shown = Answering(() => Assert.False((bool)process.Invoke(cell, args)), DialogResult.No);
+
+            Assert.Empty(shown);
         }
 
         [Fact]
