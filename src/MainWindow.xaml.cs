@@ -564,10 +564,11 @@ namespace stream
             {
                 // The formula reduces to BATVoltage × CoefLable × 1000 ÷ VoltageView, because the
                 // two factors of 10 cancel. For example, 50 × 1.0 × 1000 ÷ 50 gives 1000. The cast
-                // to short truncates any fraction. Empty or non-numeric text throws a
-                // FormatException, which is shown in TimerCNT.
+                // to short truncates any fraction, and throws an OverflowException for a result
+                // that does not fit, as when VoltageView shows 0. Empty or non-numeric text throws
+                // a FormatException. Either is shown in TimerCNT and nothing is sent.
                 double dBatVolttemp = (Convert.ToDouble(BATVoltage.Text)) * 10 * Convert.ToDouble(CoefLable.Text) * 1000 / (Convert.ToDouble(VoltageView.Text) * 10);
-                short BatVolttemp = (short)dBatVolttemp;
+                short BatVolttemp = checked((short)dBatVolttemp);
 
                 byte[] cmd = new byte[60];
 
@@ -775,6 +776,7 @@ namespace stream
             catch (Exception ex)
             {
                 TimerCNT.Text = ex.Message;
+                if (FlashUpdate.CDC_Port != null) FlashUpdate.CDC_Port.Close();
             }
         }
 
@@ -813,6 +815,7 @@ namespace stream
             catch (Exception ex)
             {
                 TimerCNT.Text = ex.Message;
+                if (FlashUpdate.CDC_Port != null) FlashUpdate.CDC_Port.Close();
             }
         }
 
@@ -985,6 +988,7 @@ namespace stream
             catch (Exception ex)
             {
                 TimerCNT.Text = ex.Message;
+                if (FlashUpdate.CDC_Port != null) FlashUpdate.CDC_Port.Close();
             }
         }
 
@@ -1024,6 +1028,7 @@ namespace stream
             catch (Exception ex)
             {
                 TimerCNT.Text = ex.Message;
+                if (FlashUpdate.CDC_Port != null) FlashUpdate.CDC_Port.Close();
             }
         }
 
@@ -1097,6 +1102,7 @@ namespace stream
             catch (Exception ex)
             {
                 TimerCNT.Text = ex.Message;
+                if (FlashUpdate.CDC_Port != null) FlashUpdate.CDC_Port.Close();
             }
         }
 
@@ -1134,6 +1140,7 @@ namespace stream
             catch (Exception ex)
             {
                 TimerCNT.Text = ex.Message;
+                if (FlashUpdate.CDC_Port != null) FlashUpdate.CDC_Port.Close();
             }
 
         }

@@ -125,6 +125,10 @@ namespace stream.flashupdate
         /// once per tick. It is set only for the data transfer phase.
         /// </summary>
         private bool is_loop = false;
+        /// <summary>
+        /// Held by the timer callback that is stepping the state machine.
+        /// </summary>
+        private readonly object step_lock = new object();
         public MainWindow FlashUpdateWindow = null;
         /// <summary>
         /// 15 words, so 60 received bytes convert into it without overrun.
@@ -282,7 +286,8 @@ namespace stream.flashupdate
         public void Open_Serial_Port(string port_name)
         {
             // 115200 baud, 8 data bits, no parity, one stop bit. The object is created even when
-            // the name check below fails, replacing any earlier CDC_Port.
+            // the name check below fails, closing and replacing any earlier CDC_Port.
+            if (CDC_Port != null) CDC_Port.Close();
             CDC_Port = new SerialPort()
             {
                 BaudRate = 115200,
@@ -446,7 +451,8 @@ namespace stream.flashupdate
             }
             // Reads at most one frame's worth; anything beyond 60 bytes stays in the driver buffer
             // for the next poll.
-            int read_count = ( CDC_Port.BytesToRead > 60 ) ? 60: CDC_Port.BytesToRead;
+            int bytes_to_read = CDC_Port.BytesToRead;
+            int read_count = ( bytes_to_read > 60 ) ? 60: bytes_to_read;
             if (read_count > 0)
             {
                 CDC_Port.Read(msg_rx, 0, read_count);
@@ -477,6 +483,12 @@ namespace stream.flashupdate
         #region 升级定时器
         private void OnTimedEvent(Object sender, EventArgs e)
         {
+            // A tick that arrives while an earlier callback is still stepping is skipped, so only
+            // one thread at a time runs the state machine.
+            if (!Monitor.TryEnter(step_lock))
+            {
+                return;
+            }
             try
             {
                 // Runs once per tick, or continuously while is_loop is true. An exception ends the
@@ -495,6 +507,10 @@ namespace stream.flashupdate
                 // Dispatcher.Invoke is synchronous, so the message is in StateShow before this
                 // callback returns.
                 this.Dispatcher.Invoke(DispatcherPriority.Send, new TimerDispatcherDelegate(this.Display_port_info));
+            }
+            finally
+            {
+                Monitor.Exit(step_lock);
             }
         }
 
@@ -740,12 +756,12 @@ namespace stream.flashupdate
                 FlashUpdateStatus = SEND_FLASHUPDATE_DATA;              
                 // This is a post-increment, so the compare sees 0 to 11. The 12th overflow is the
                 // first one above 10, after 11 resends for the same wait; the offset is then
-                // rewound and the loop and timer stop.
+                // rewound, the loop stops and the timer restarts the image from the start frame.
                 if ((FramTimerOutCNT++) > 10)
                 {
                     FramTimerOutCNT = 0;
                     is_loop = false;
-                    FlashUpdateTimer.Enabled = false;
+                    FlashUpdateTimer.Enabled = true;
                     TargetFileByteOffsetNow = ElfFile.BinBaseSendFromOffset;
                     FlashUpdateStatus = START_FLASH_UPDATE;
                     throw new Exception("Error: Flash_update_timer_out, Resend Image Now!  ");
@@ -884,9 +900,11 @@ namespace stream.flashupdate
             uint file_length_a = 0x00;
 
             uint total_size = 0x00;
+            System.Management.Automation.PowerShell powerShell = null;
+            System.IO.FileStream infile_b = null, infile_a = null, outfile = null;
             try
             {
-                System.Management.Automation.PowerShell powerShell = System.Management.Automation.PowerShell.Create();
+                powerShell = System.Management.Automation.PowerShell.Create();
 
                 // Both images are converted to binary by the tool at the fixed path. The .\bin
                 // outputs are relative to the current directory.
@@ -909,7 +927,7 @@ namespace stream.flashupdate
                 }
 
                 // 读取转换好的bin文件
-                System.IO.FileStream infile_b = new System.IO.FileStream(".\\bin\\hybrid_boot.bin", System.IO.FileMode.Open);
+                infile_b = new System.IO.FileStream(".\\bin\\hybrid_boot.bin", System.IO.FileMode.Open);
                 System.IO.BinaryReader br_b = new System.IO.BinaryReader(infile_b);
                 file_length_b = (uint)infile_b.Length;
                 if (file_length_b > base_address_b)
@@ -920,7 +938,7 @@ namespace stream.flashupdate
                 byte[] bootblock = new byte[file_length_b];
                 br_b.Read(bootblock, 0, (int)file_length_b);
 
-                System.IO.FileStream infile_a = new System.IO.FileStream(".\\bin\\hybrid_app.bin", System.IO.FileMode.Open);
+                infile_a = new System.IO.FileStream(".\\bin\\hybrid_app.bin", System.IO.FileMode.Open);
                 System.IO.BinaryReader br_a = new System.IO.BinaryReader(infile_a);
                 file_length_a = (uint)infile_a.Length;
                 if (file_length_a > base_address_a)
@@ -949,7 +967,7 @@ namespace stream.flashupdate
 
                 // Written next to the chosen app file, with "_cat_to.bin" appended to its full
                 // name; FileMode.Create overwrites an existing file.
-                System.IO.FileStream outfile = new System.IO.FileStream(HybridAppFilePath + "_cat_to.bin", System.IO.FileMode.Create);
+                outfile = new System.IO.FileStream(HybridAppFilePath + "_cat_to.bin", System.IO.FileMode.Create);
                 System.IO.BinaryWriter bw = new System.IO.BinaryWriter(outfile);
                 for (uint i = 0; i < total_size; i++)
                 {
@@ -967,6 +985,14 @@ namespace stream.flashupdate
             {
                 System.Windows.Forms.MessageBox.Show(ex.Message, "System Message", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
             }
+            finally
+            {
+                // Whatever step failed, the files and the PowerShell instance are released.
+                if (infile_b != null) infile_b.Close();
+                if (infile_a != null) infile_a.Close();
+                if (outfile != null) outfile.Close();
+                if (powerShell != null) powerShell.Dispose();
+            }
         }
         #endregion
         #region IDispose模式
@@ -975,7 +1001,7 @@ namespace stream.flashupdate
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && FlashUpdateTimer != null)
             {
                 FlashUpdateTimer.Close();
             }

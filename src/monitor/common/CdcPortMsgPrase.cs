@@ -20,8 +20,8 @@ namespace stream.monitor.common
 
         public void Try_OpenCdcPort(string port_name)
         {
-            // Reopens the existing port only for the same name; a new name builds a fresh port
-            // before checking it exists.
+            // Reopens the existing port only for the same name; a new name closes the old port and
+            // builds a fresh one before checking it exists.
             if (port_name_bak == port_name)
             {
                 if (CDC_Port != null)
@@ -35,6 +35,7 @@ namespace stream.monitor.common
             else
             {
                 Current_Port = port_name;
+                if (CDC_Port != null) CDC_Port.Close();
                 CDC_Port = new SerialPort()
                 {
                     BaudRate = 115200,
@@ -68,7 +69,7 @@ namespace stream.monitor.common
             int bytes_to_len = CDC_Port.BytesToRead;
             // Reads are capped at the 64-byte buffer; with 100 bytes queued, 64 are read and 36
             // discarded.
-            int read_len = (bytes_to_len > msg_rx.Length) ? msg_rx.Length : CDC_Port.BytesToRead;
+            int read_len = (bytes_to_len > msg_rx.Length) ? msg_rx.Length : bytes_to_len;
             if (read_len > 0) { CDC_Port.Read(msg_rx, 0, read_len); }
             // Whatever is still queued past the first 64 bytes is dropped, so each call starts
             // from fresh data.
