@@ -40,7 +40,7 @@ namespace stream.flashupdate
 
         #region FU MSG CLASS
         /// <summary>
-        /// Same value as STM32F103_APPLiCATION_FU; Add_log_message uses it as that target's key.
+        /// Same value as STM32F103_APPLiCATION_FU.
         /// </summary>
         const byte StartFlashUpdate = 18;
         const byte WaitForARMResponse = 33;
@@ -187,12 +187,12 @@ namespace stream.flashupdate
         
         private void Add_log_message()
         {
-            // Keys 19, 20 and 21 are the other three IAP target values. The two STM32F103 targets
-            // share the msg_x layout and the two TMS320F280049 targets the msg_y layout.
-            Log_Message.Add(StartFlashUpdate, Log_Message_arm_app);
-            Log_Message.Add(18 + 1, Log_Message_arm_boot);
-            Log_Message.Add(18 + 2, Log_Message_c2000_app);
-            Log_Message.Add(18 + 3, Log_Message_c2000_boot);
+            // The keys are the four IAP target values. The two STM32F103 targets share the msg_x
+            // layout and the two TMS320F280049 targets the msg_y layout.
+            Log_Message.Add(STM32F103_APPLiCATION_FU, Log_Message_arm_app);
+            Log_Message.Add(STM32F103_ALL_FLASH_FU, Log_Message_arm_boot);
+            Log_Message.Add(TMS320F280049_APPLiCATION_FU, Log_Message_c2000_app);
+            Log_Message.Add(TMS320F280049_ALL_FLASH_FU, Log_Message_c2000_boot);
 
             // Both layouts have exactly 14 placeholders, matching msg_rx_u32[1] to msg_rx_u32[14]
             // passed by the callers; adding a placeholder without an argument makes string.Format
@@ -381,7 +381,7 @@ namespace stream.flashupdate
 
                     // SendDataFlag is set only after the MCU acknowledges a block and cleared
                     // after every send, so a resend after a timeout leaves the offset where it is.
-                    if (SendDataFlag == 0x01)
+                    if (SendDataFlag == SendDataFlagEnable)
                     {
                         TargetFileByteOffsetNow += (24 * 2 );
                     }
