@@ -178,7 +178,7 @@ namespace stream.flashupdate
             // 0x12345678.
             for (int i = 0; i < byte_size; i = i + 4)
             {
-                dest[i / 4] = (uint)src[i];
+                dest[i / 4] = src[i];
                 dest[i / 4] |= ((uint)src[i + 1] << 8);
                 dest[i / 4] |= ((uint)src[i + 2] << 16);
                 dest[i / 4] |= ((uint)src[i + 3] << 24);
@@ -362,13 +362,13 @@ namespace stream.flashupdate
                     msg_tx[6] = (byte)((src_addr >> 16) & 0xff);
                     msg_tx[7] = (byte)((src_addr >> 24) & 0xff);
 
-                    // The payload occupies bytes 8 to 55 and num is the exclusive end index. With
-                    // 100 bytes in the file and offset 96, 100 - 96 + 1 = 5 is not above 48, so
-                    // num = 12 and four bytes go into bytes 8 to 11. With 48 or more bytes left,
-                    // num is 56.
-                    uint num = ((TargetFileByteCount - TargetFileByteOffsetNow + 1) > (24 * 2)) ? (56) : (TargetFileByteCount - TargetFileByteOffsetNow + 8);
+                    // The payload occupies bytes 8 to 55 and data_end is the exclusive end index.
+                    // With 100 bytes in the file and offset 96, 100 - 96 + 1 = 5 is not above 48,
+                    // so data_end = 12 and four bytes go into bytes 8 to 11. With 48 or more bytes
+                    // left, data_end is 56.
+                    uint data_end = ((TargetFileByteCount - TargetFileByteOffsetNow + 1) > (24 * 2)) ? (56) : (TargetFileByteCount - TargetFileByteOffsetNow + 8);
 
-                    for (uint i = 8; i < num; i++)
+                    for (uint i = 8; i < data_end; i++)
                     {
                         // Stops copying if the byte count reaches past the end of BinBase.
                         if (tx_num > (TargetFileByteBase.Length - 1))
@@ -776,11 +776,11 @@ namespace stream.flashupdate
             string s = "There were " + SendDataTimerOutCount.ToString() + " transfer errors in this upgrade!  " + DateTime.Now.ToString();
             string s1 = "There were " + FlashImageVerifyErrorCnt.ToString() + " image verify fault in this upgrade!  " + DateTime.Now.ToString();
             double file_size = ElfFile.BinCount;
-            // us holds seconds: 20,000,000 ticks / 10,000,000 = 2 s, and a 96,000-byte file then
+            // 20,000,000 ticks / 10,000,000 = 2 seconds, and a 96,000-byte file then
             // reports 48,000 bytes/s. The rate only means something after a complete transfer;
             // before that fu_100m_us holds a start tick count or its initial 1.
-            double us = fu_100m_us / (double)10000000;
-            double bps = file_size / us;
+            double seconds = fu_100m_us / TimeSpan.TicksPerSecond;
+            double bps = file_size / seconds;
             string string_m = "msg_class: " +  string.Format("{0:D2}", msg_rx[0]) + " msg_id: " + string.Format("{0:D2}", msg_rx[1]);
             string s3 = s + "\n" + s1 + "\nfile transfer: " + string.Format("{0:F}", bps) + "bytes/s"
                             + "\nconnect_cnt: " + connect_cnt.ToString() + " " + string_m;
@@ -890,7 +890,7 @@ namespace stream.flashupdate
         #region 启动文件合并
         public void Start_Cat_File()
         {
-            string Keil_ROM1_Path = "C:\\Keil_v5\\ARM\\ARMCC\\bin\\fromelf.exe";
+            string Keil_Fromelf_Path = "C:\\Keil_v5\\ARM\\ARMCC\\bin\\fromelf.exe";
 
             // The app image is placed at byte 0xd000 of the output, so the boot image must fit
             // below it; the gap is left zero-filled.
@@ -908,9 +908,9 @@ namespace stream.flashupdate
 
                 // Both images are converted to binary by the tool at the fixed path. The .\bin
                 // outputs are relative to the current directory.
-                powerShell.AddCommand(Keil_ROM1_Path).AddArgument("--bin").AddArgument("--output").AddArgument(".\\bin\\hybrid_app.bin").AddArgument(HybridAppFilePath);
+                powerShell.AddCommand(Keil_Fromelf_Path).AddArgument("--bin").AddArgument("--output").AddArgument(".\\bin\\hybrid_app.bin").AddArgument(HybridAppFilePath);
                 powerShell.AddStatement();
-                powerShell.AddCommand(Keil_ROM1_Path).AddArgument("--bin").AddArgument("--output").AddArgument(".\\bin\\hybrid_boot.bin").AddArgument(HybridBootLoaderFilePath);
+                powerShell.AddCommand(Keil_Fromelf_Path).AddArgument("--bin").AddArgument("--output").AddArgument(".\\bin\\hybrid_boot.bin").AddArgument(HybridBootLoaderFilePath);
                 powerShell.Invoke();
 
                 // Errors written to the PowerShell error stream do not make Invoke throw, so they
