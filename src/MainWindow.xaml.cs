@@ -654,10 +654,8 @@ namespace stream
                     Read_ADC_BAT_CURRENT = (read[11] << 8) + read[10];
                 }
 
-                double dADC_BAT_VOL = Read_ADC_BAT_VOL;
-                CoefLable.Text = (dADC_BAT_VOL * 0.001).ToString();
-                double dADC_BAT_CURRENT = Read_ADC_BAT_CURRENT;
-                VoltageView.Text = (dADC_BAT_CURRENT * 0.1).ToString();
+                CoefLable.Text = (Read_ADC_BAT_VOL * 0.001).ToString();
+                VoltageView.Text = (Read_ADC_BAT_CURRENT * 0.1).ToString();
 
                 Thread.Sleep(10);
                 TimerCNT.Text = "Done!  " + DateTime.Now.ToString();
@@ -690,9 +688,8 @@ namespace stream
                 cmd[0] = COMMAND_CLASS;//specified telecommand command class is 0x05
                 cmd[1] = 0xfb;//specified command byte is 0xfb
 
-                // SelectedIndex is turned into a string and parsed back, so this is just the
-                // index. IndexToInt then turns it into the capacity value sent in one byte.
-                cmd[8] = (byte)IndexToInt(int.Parse(EPSCAP.SelectedIndex.ToString()));
+                // IndexToInt turns the selected index into the capacity value sent in one byte.
+                cmd[8] = (byte)IndexToInt(EPSCAP.SelectedIndex);
 
                 FlashUpdate.CDC_Port.Write(cmd, 0, 60);
 
@@ -727,7 +724,7 @@ namespace stream
                 cmd[0] = COMMAND_CLASS;//specified telecommand command class is 0x05
                 cmd[1] = 0xfa;//specified command byte is 0xfa
 
-                cmd[8] = (byte)IndexToInt(int.Parse(GRIDCAP.SelectedIndex.ToString()));
+                cmd[8] = (byte)IndexToInt(GRIDCAP.SelectedIndex);
 
                 FlashUpdate.CDC_Port.Write(cmd, 0, 60);
 
@@ -870,7 +867,7 @@ namespace stream
         // 读取DRM
         private void DRM_READ_Click(object sender, RoutedEventArgs e)
         {
-            int Arr=0;
+            int Read_DRM=0;
             try
             {
                 byte[] read = new byte[60];
@@ -899,10 +896,10 @@ namespace stream
                     // The reply carries four bytes, little-endian, at indexes 8 to 11. If read[11]
                     // is 0x80 or more, the shift moves into the sign bit and the displayed int is
                     // negative.
-                    Arr = (read[11]<<24) +(read[10] << 16) + (read[9] << 8) + read[8];
+                    Read_DRM = (read[11]<<24) +(read[10] << 16) + (read[9] << 8) + read[8];
                 }
 
-                DRM_txt.Text = Arr.ToString();
+                DRM_txt.Text = Read_DRM.ToString();
                 Thread.Sleep(10);
                 TimerCNT.Text = "Done!  " + DateTime.Now.ToString();
                 Thread.Sleep(10);
