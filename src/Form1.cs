@@ -702,13 +702,13 @@ namespace stream
 		// Проверка типа
 		private bool checkTypes()
 		{
-			bool flag=true;
+			bool typesCorrect=true;
 			for(int n=0;n<dataSet1.Tables[0].Rows.Count;n++)
 			{
 				DataRow dr = dataSet1.Tables[0].Rows[n];
 				// An empty type makes the result false but is left as it is. Only types that are
 				// not one of E, C, R, L, I (either case) are cleared.
-				if (dr[1]==System.DBNull.Value) flag=false;
+				if (dr[1]==System.DBNull.Value) typesCorrect=false;
 				// Если тип элемента выставлен неправильно, то обнуляем тип этого элемента
 				if (dr[1]!=System.DBNull.Value && (dr[1].ToString()!="e" && dr[1].ToString()!="c"
 					 && dr[1].ToString()!="r" && dr[1].ToString()!="l" && dr[1].ToString()!="i"
@@ -719,11 +719,11 @@ namespace stream
 					// The type is null by then, so the nested pass clears nothing and the
 					// recursion stops.
 					dr[1]=System.DBNull.Value;
-					flag=false;
+					typesCorrect=false;
 				}
 			}
 
-			return flag;
+			return typesCorrect;
 		}
 
 		private void SaveProcedure()
