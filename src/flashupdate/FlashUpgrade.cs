@@ -39,10 +39,6 @@ namespace stream.flashupdate
         #endregion
 
         #region FU MSG CLASS
-        /// <summary>
-        /// Same value as STM32F103_APPLiCATION_FU.
-        /// </summary>
-        const byte StartFlashUpdate = 18;
         const byte WaitForARMResponse = 33;
         #endregion
 
